@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
+using NAudio.Wave;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Events;

@@ -1,0 +1,41 @@
+using System.Collections;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace CustomTextMusicMod.Tests
+{
+    public class RulesFileTests
+    {
+        private static (string Scene, bool Boss, string File, float Volume)[] Rules(PluginRun run)
+        {
+            return ((IEnumerable)PluginRun.Get(run.Plugin, "_musicRules")).Cast<CustomTextMusicPlugin.MusicRule>()
+                .Select(r => (r.SceneName, r.IsBossTrack, Path.GetRelativePath(run.Folder, r.FilePath), r.VolumeMultiplier)).ToArray();
+        }
+
+        [Fact]
+        public void J2_RulesAreReadFromTheTextFile()
+        {
+            var musicList = string.Join("\n",
+                "# comment | Stage | a.ogg",
+                "// comment | Stage | a.ogg",
+                "",
+                "GolemPlains | Stage | a.ogg | 80%",
+                "golemplains | Boss | b.mp3 | 80,5",
+                "any | teleporter | c | 500",
+                "* | true | a.ogg | loud",
+                "moon | stage | missing.ogg",
+                "moon | stage");
+            using var run = new PluginRun(musicList, new[] { "a.ogg", "Tracks/b.mp3", "c.wav" });
+
+            Assert.Equal(new[]
+            {
+                ("golemplains", false, "a.ogg", 0.8f),
+                ("golemplains", true, Path.Combine("Tracks", "b.mp3"), 0.805f),
+                ("any", true, "c.wav", 3.0f),
+                ("*", true, "a.ogg", 1.0f),
+            }, Rules(run));
+            Assert.Contains("Загружено рабочих треков: 4 (пропущено пустых строк: 1)", run.Log.ToString());
+        }
+    }
+}
