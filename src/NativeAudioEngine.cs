@@ -51,7 +51,8 @@ namespace CustomTextMusicMod
 
             try
             {
-                if (_channels.TryGetValue(filePath, out var cached) && !resume)
+                // A track paused in the previous scene starts again, since resuming is per scene.
+                if (_channels.TryGetValue(filePath, out var cached) && (!resume || cached.MarkedForSceneTransition))
                 {
                     cached.Dispose();
                     _channels.Remove(filePath);

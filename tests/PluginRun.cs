@@ -5,8 +5,10 @@ using System.Reflection;
 using BepInEx;
 using CustomTextMusicMod;
 using RiskOfOptions;
-using RiskOfOptions.Options;
+using RoR2;
 using UnityEngine;
+using UnityEngine.SceneManagement;
+using Console = System.Console;
 using Xunit;
 
 // The stand-ins hold the game's state in statics, as the game does, so tests run one at a time.
@@ -70,6 +72,15 @@ namespace CustomTextMusicMod.Tests
         public void Set(string key, object value)
         {
             ModSettingsManager.Options.Single(o => o.Name == key).SetValue(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
+        }
+
+        /// <summary>A new stage, as the game makes it: an idle teleporter, no boss and no phase counter.</summary>
+        public static void Stage(string sceneName)
+        {
+            TeleporterInteraction.instance = new TeleporterInteraction();
+            PhaseCounter.instance = null;
+            InstanceTracker.GetInstancesList<BossGroup>().Clear();
+            SceneManager.LoadScene(sceneName);
         }
 
         /// <summary>One engine frame of the given length, which is one poll when it is 0.25 s or more.</summary>
