@@ -682,12 +682,21 @@ any | Boss  | default_boss.ogg  | 100
             FilePath = filePath;
             Provider = new LoopingSampleProvider(filePath, initialBaseVolume, initialFade, targetFade, fadeSeconds);
             
-            WaveOut = new NAudio.Wave.WaveOutEvent
+            // A device that cannot start would otherwise leave the decoder's file open.
+            try
             {
-                DesiredLatency = 150,
-                NumberOfBuffers = 3
-            };
-            WaveOut.Init(Provider);
+                WaveOut = new NAudio.Wave.WaveOutEvent
+                {
+                    DesiredLatency = 150,
+                    NumberOfBuffers = 3
+                };
+                WaveOut.Init(Provider);
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         /// <summary>
