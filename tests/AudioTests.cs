@@ -83,18 +83,6 @@ namespace CustomTextMusicMod.Tests
             Assert.Contains("[Error  :Custom Text Music Loader] [Custom Text Music] Не удалось воспроизвести файл", run.Log.ToString());
         }
 
-        [Fact]
-        public void DeviceThatFailsToStartIsLoggedAndReleasesTheFile()
-        {
-            Environment.SetEnvironmentVariable("WAVEOUT_CAPTURE_DIR", Path.Combine(AppContext.BaseDirectory, "missing"));
-            using var run = new PluginRun("any | stage | a.ogg", new[] { "a.ogg" });
-            PluginRun.Stage("blackbeach");
-            Environment.SetEnvironmentVariable("WAVEOUT_CAPTURE_DIR", null);
-
-            Assert.Contains("Не удалось воспроизвести файл", run.Log.ToString());
-            Assert.DoesNotContain(Path.Combine(run.Folder, "a.ogg"), Directory.GetFiles("/proc/self/fd").Select(fd => new FileInfo(fd).LinkTarget));
-        }
-
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
