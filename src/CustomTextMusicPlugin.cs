@@ -243,26 +243,26 @@ namespace CustomTextMusicMod
         /// </summary>
         private string ResolveAudioFilePath(string rawPath)
         {
-            var candidatesRelativeToMusic = new List<string>();
+            var candidatePaths = new List<string>();
             
             if (Path.IsPathRooted(rawPath))
             {
-                candidatesRelativeToMusic.Add(rawPath);
+                candidatePaths.Add(rawPath);
             }
             else
             {
-                candidatesRelativeToMusic.Add(Path.Combine(_pluginFolderPath, rawPath));
+                candidatePaths.Add(Path.Combine(_pluginFolderPath, rawPath));
                 
                 var fileNameOnly = Path.GetFileName(rawPath);
-                candidatesRelativeToMusic.Add(Path.Combine(_pluginFolderPath, fileNameOnly));
+                candidatePaths.Add(Path.Combine(_pluginFolderPath, fileNameOnly));
                 
                 var tracksFolder = Path.Combine(_pluginFolderPath, "Tracks");
-                candidatesRelativeToMusic.Add(Path.Combine(tracksFolder, fileNameOnly));
+                candidatePaths.Add(Path.Combine(tracksFolder, fileNameOnly));
             }
 
             var supportedExtensions = new[] { ".ogg", ".mp3", ".wav" };
 
-            foreach (var basePath in candidatesRelativeToMusic.Distinct())
+            foreach (var basePath in candidatePaths.Distinct())
             {
                 if (File.Exists(basePath)) return basePath;
 
