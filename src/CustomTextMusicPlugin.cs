@@ -193,7 +193,7 @@ namespace CustomTextMusicMod
 
         private void SetupRiskOfOptions()
         {
-            ModSettingsManager.SetModDescription("Custom Text Music Loader v2.3.0 — плавный кроссфейд между треками и поддержка многофазных боссов без сброса музыки.");
+            ModSettingsManager.SetModDescription($"Custom Text Music Loader v{PluginVersion} — плавный кроссфейд между треками и поддержка многофазных боссов без сброса музыки.");
 
             ModSettingsManager.AddOption(new CheckBoxOption(_enableMod));
 
@@ -341,7 +341,7 @@ namespace CustomTextMusicMod
                         VolumeMultiplier = Mathf.Clamp(volumeMult / 100.0f, 0.0f, 3.0f)
                     });
                 }
-                Logger.LogInfo($"[Custom Text Music v2.3.0] Загружено рабочих треков: {_musicRules.Count} (пропущено пустых строк: {skippedCount})");
+                Logger.LogInfo($"[Custom Text Music v{PluginVersion}] Загружено рабочих треков: {_musicRules.Count} (пропущено пустых строк: {skippedCount})");
             }
             catch (Exception ex)
             {
@@ -554,7 +554,7 @@ any | Boss  | default_boss.ogg  | 100
             if (monsterLivingDetected && IsMultiPhaseBossArena(_currentSceneName))
             {
                 _arenaBossLocked = true;
-                Logger.LogInfo($"[Custom Text Music v2.3.0] Начался многофазный бой на '{_currentSceneName}' — музыка босса зафиксирована на все фазы!");
+                Logger.LogInfo($"[Custom Text Music v{PluginVersion}] Начался многофазный бой на '{_currentSceneName}' — музыка босса зафиксирована на все фазы!");
             }
 
             // Outside locked arenas, a fight that vanishes while the teleporter is not yet charged
