@@ -33,7 +33,7 @@ namespace CustomTextMusicMod.Tests
         [InlineData("tone.ogg")]
         [InlineData("tone.mp3")]
         [InlineData("tone.wav")]
-        public void J8_FilesAreDecodedAndLoopedWithoutEnd(string file)
+        public void FilesAreDecodedAndLoopedWithoutEnd(string file)
         {
             var provider = Decode(file, 1f, 1f, 0f);
             var secondSecond = Read(provider, 2f).Skip(provider.WaveFormat.SampleRate).ToArray();
@@ -52,7 +52,7 @@ namespace CustomTextMusicMod.Tests
         }
 
         [Fact]
-        public void J9_VolumeSettingsChangeThePlayingLevelAtOnce()
+        public void VolumeSettingsChangeThePlayingLevelAtOnce()
         {
             using var run = new PluginRun("any | stage | a.ogg | 80", new[] { "a.ogg" });
             PluginRun.Stage("blackbeach");
@@ -86,7 +86,7 @@ namespace CustomTextMusicMod.Tests
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
-        public void J7_InterruptedTrackResumesOnlyWhenSet(bool resume)
+        public void InterruptedTrackResumesOnlyWhenSet(bool resume)
         {
             using var run = new PluginRun("any | stage | a.ogg\nany | boss | b.ogg", new[] { "a.ogg", "b.ogg" });
             run.Set("CrossfadeSeconds", 0);
@@ -101,7 +101,7 @@ namespace CustomTextMusicMod.Tests
         }
 
         [Fact]
-        public void J12_QuittingStopsEveryDeviceAndDestroyUnhooksTheEvents()
+        public void QuittingStopsEveryDeviceAndDestroyUnhooksTheEvents()
         {
             var run = new PluginRun("any | stage | a.ogg", new[] { "a.ogg" });
             PluginRun.Stage("blackbeach");

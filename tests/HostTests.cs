@@ -11,7 +11,7 @@ namespace CustomTextMusicMod.Tests
     public class HostTests
     {
         [Fact]
-        public void J11_OptionsMenuIsRegisteredOnlyWithTheOptionsModAndItsButtonReloads()
+        public void OptionsMenuIsRegisteredOnlyWithTheOptionsModAndItsButtonReloads()
         {
             using (new PluginRun("any | stage | a.ogg", new[] { "a.ogg" }, withOptionsMod: false))
             {
@@ -30,7 +30,7 @@ namespace CustomTextMusicMod.Tests
         }
 
         [Fact]
-        public void J13_PluginDllAloneFindsItsBundledLibrariesInTheHost()
+        public void PluginDllAloneFindsItsBundledLibrariesInTheHost()
         {
             var folder = Directory.CreateTempSubdirectory().FullName;
             File.Copy(Path.Combine(AppContext.BaseDirectory, "CustomTextMusicPlugin.dll"), Path.Combine(folder, "CustomTextMusicPlugin.dll"));

@@ -23,7 +23,7 @@ namespace CustomTextMusicMod.Tests
         }
 
         [Fact]
-        public void J3_SceneChangePicksItsMusicAndMutesTheGame()
+        public void SceneChangePicksItsMusicAndMutesTheGame()
         {
             using var run = Start("golem | stage | a.ogg", "a.ogg");
             RoR2.Console.instance = new RoR2.Console();
@@ -50,7 +50,7 @@ namespace CustomTextMusicMod.Tests
         }
 
         [Fact]
-        public void J4_TrackPickedAgainGoesOnAcrossScenesAndOldTracksAreDropped()
+        public void TrackPickedAgainGoesOnAcrossScenesAndOldTracksAreDropped()
         {
             using var run = Start(StageAndBoss, "a.ogg", "b.ogg");
             PluginRun.Stage("blackbeach");
@@ -65,7 +65,7 @@ namespace CustomTextMusicMod.Tests
         }
 
         [Fact]
-        public void J5_TeleporterChargingPlaysBossMusicUntilCharged()
+        public void TeleporterChargingPlaysBossMusicUntilCharged()
         {
             using var run = Start(StageAndBoss, "a.ogg", "b.ogg");
             PluginRun.Stage("blackbeach");
@@ -77,7 +77,7 @@ namespace CustomTextMusicMod.Tests
         }
 
         [Fact]
-        public void J6_BossMusicIsHeldForTheGracePeriodAfterTheFightVanishes()
+        public void BossMusicIsHeldForTheGracePeriodAfterTheFightVanishes()
         {
             using var run = Start(StageAndBoss, "a.ogg", "b.ogg");
             run.Set("BossPhaseGraceSeconds", 1);
@@ -127,7 +127,7 @@ namespace CustomTextMusicMod.Tests
         }
 
         [Fact]
-        public void J10_DisablingHandsMusicBackAndEnablingPicksAgain()
+        public void DisablingHandsMusicBackAndEnablingPicksAgain()
         {
             using var run = Start(StageAndBoss, "a.ogg", "b.ogg");
             RoR2.Console.instance = new RoR2.Console();

@@ -15,7 +15,7 @@ namespace CustomTextMusicMod.Tests
         }
 
         [Fact]
-        public void J2_RulesAreReadFromTheTextFile()
+        public void RulesAreReadFromTheTextFile()
         {
             var musicList = string.Join("\n",
                 "# comment | Stage | a.ogg",
@@ -40,7 +40,7 @@ namespace CustomTextMusicMod.Tests
         }
 
         [Fact]
-        public void J1_StartWritesTheDefaultListAndPicksMusicForTheActiveScene()
+        public void StartWritesTheDefaultListAndPicksMusicForTheActiveScene()
         {
             SceneManager.LoadScene("title");
             using var run = new PluginRun(null, new[] { "default_stage.ogg" });
